@@ -36,9 +36,9 @@ namespace PDFDRM
             using (ZipFile zip = new ZipFile(Output))
             {
                 zip.Password = EncryptionPassword;
+                zip.Encryption = EncryptionAlgorithm.WinZipAes256; //required for password
                 zip.AddFile(file, "");
                 zip.AddFile(destin, "");
-                zip.Encryption = EncryptionAlgorithm.WinZipAes256; //required for password
                 zip.CompressionLevel = CompressionLevel.BestCompression;
                 zip.Save();
             }

@@ -8,7 +8,7 @@ namespace PDFDRM
         static void Main(string[] args)
         {
 
-            var InputFileName = @"C:\Users\user\Desktop\Demo Results\Top 20 Companies.pdf";
+            var InputFileName = args[0];
 
             var payload = new PayloadModel();
 
@@ -24,7 +24,11 @@ namespace PDFDRM
             payload.UseInternetTime = false;
 
             var payLoadController = new PayLoadController();
-            var re = payLoadController.ExtractPDF(@"C:\Users\user\Desktop\Demo Results\Top 20 Companies_DRM.zip", "");
+            var output = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(InputFileName)), Path.GetFileNameWithoutExtension(InputFileName) + "_DRM.zip");
+            payLoadController.ProtectPDF(InputFileName, payload, output);
+            var re = payLoadController.ExtractPDF(output, "");
+            Console.WriteLine(re.Reason);
+            Console.WriteLine(re.ResultFile);
 
         }
 
