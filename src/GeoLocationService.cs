@@ -92,11 +92,11 @@ namespace PDFDRM
 		{
 			try
 			{
-				var ip = PayLoadController.MakeGetAPICall("http://ipinfo.io/ip", "", new System.Collections.Generic.KeyValuePair<string, string>());
+				var ip = PayLoadController.MakeGetAPICall(PDFDRM.Properties.Settings.Default.IpEchoUrl, "", new System.Collections.Generic.KeyValuePair<string, string>());
 				ip = ip.Trim();
 
 				var token = "YOUR_IPSTACK_ACCESS_KEY";
-				var BaseUrl = "http://api.ipstack.com/";
+				var BaseUrl = PDFDRM.Properties.Settings.Default.IpGeolocationUrl;
 				var parameterizedEndpoint = $"{ip}?access_key=" + token;
 
 				var locationData = PayLoadController.MakeGetAPICall(BaseUrl, parameterizedEndpoint, new System.Collections.Generic.KeyValuePair<string, string>());

@@ -15,7 +15,7 @@ namespace PDFDRM
 {
     public class PayLoadController
     {
-        private static string url = "https://pdf-service.example/api";
+        private static string url = PDFDRM.Properties.Settings.Default.DocumentServiceUrl;
         private string EncryptionPassword = "";
         public PayLoadController()
         {
@@ -172,7 +172,7 @@ namespace PDFDRM
         }
         public Tuple<bool, string> IsIPAddressAllowed(List<string> AllowedIps)
         {
-            var ip = PayLoadController.MakeGetAPICall("http://ipinfo.io/ip", "", new System.Collections.Generic.KeyValuePair<string, string>());
+            var ip = PayLoadController.MakeGetAPICall(PDFDRM.Properties.Settings.Default.IpEchoUrl, "", new System.Collections.Generic.KeyValuePair<string, string>());
             ip = ip?.Trim();
             foreach (var item in AllowedIps)
             {
@@ -197,7 +197,7 @@ namespace PDFDRM
         public Tuple<bool, string> IsLocationAllowed(List<string> allowedCountryCodes)
         {
             var apikey = "YOUR_OPENCAGE_API_KEY";
-            string baseUrl = "https://api.opencagedata.com";
+            string baseUrl = PDFDRM.Properties.Settings.Default.GeocodingUrl;
             string endPoint = null;
             var gl = new GeoLocationService();
             gl.GetDeviceLocation();
@@ -268,7 +268,7 @@ namespace PDFDRM
 
         public static DateTime GetNistTime()
         {
-            var response = System.Net.WebRequest.Create("http://www.google.com").GetResponse();
+            var response = System.Net.WebRequest.Create(PDFDRM.Properties.Settings.Default.TimeServiceUrl).GetResponse();
             return DateTime.ParseExact(response.Headers["date"],
                 "ddd, dd MMM yyyy HH:mm:ss 'GMT'",
                 System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat,

@@ -31,5 +31,50 @@ namespace PDFDRM.Properties {
                 return ((string)(this["Key"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://www.google.com")]
+        public string TimeServiceUrl {
+            get {
+                return ((string)(this["TimeServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://pdf-service.example/api")]
+        public string DocumentServiceUrl {
+            get {
+                return ((string)(this["DocumentServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://ipinfo.io/ip")]
+        public string IpEchoUrl {
+            get {
+                return ((string)(this["IpEchoUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://api.ipstack.com/")]
+        public string IpGeolocationUrl {
+            get {
+                return ((string)(this["IpGeolocationUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.opencagedata.com")]
+        public string GeocodingUrl {
+            get {
+                return ((string)(this["GeocodingUrl"]));
+            }
+        }
     }
 }
