@@ -38,7 +38,6 @@ namespace PDFDRM
 		public string City { get; set; }
 
 		[JsonProperty("zip", NullValueHandling = NullValueHandling.Ignore)]
-		[JsonConverter(typeof(ParseStringConverter))]
 		public string Zip { get; set; }
 
 		[JsonProperty("latitude", NullValueHandling = NullValueHandling.Ignore)]

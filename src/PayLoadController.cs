@@ -47,6 +47,7 @@ namespace PDFDRM
 
         public ExtractionResultModel ExtractPDF(string InputFile, string OutputFolder = "")
         {
+            string extractedFile = null;
             try
             {
                 if (String.IsNullOrEmpty(OutputFolder))
@@ -60,6 +61,7 @@ namespace PDFDRM
                     zip.ExtractAll(OutputFolder);
                 }
                 var payload = JsonConvert.DeserializeObject<PayloadModel>(File.ReadAllText(Path.Combine(OutputFolder, "payload.json")));
+                extractedFile = payload.FileNameV2;
                 if (payload.ExpireDaysAfterFirstOpen && !payload.HasBeenOpened)
                 {
                     var now = DateTime.Now;
@@ -149,6 +151,7 @@ namespace PDFDRM
                 }
 
                 var filePath = Path.Combine(OutputFolder, payload.FileNameV2);
+                extractedFile = null;
                 return new ExtractionResultModel()
                 {
                     Reason = "File is valid",
@@ -168,6 +171,14 @@ namespace PDFDRM
                     Success = false,
                     Payload=null
                 };
+            }
+            finally
+            {
+                //the extracted PDF stays only when the document is valid
+                if (extractedFile != null)
+                {
+                    File.Delete(Path.Combine(OutputFolder, extractedFile));
+                }
             }
         }
         public Tuple<bool, string> IsIPAddressAllowed(List<string> AllowedIps)
@@ -213,8 +224,8 @@ namespace PDFDRM
                 var country = res.SelectToken("results[0].components.country");
                 var countryCode = res.SelectToken("results[0].components.country_code");
 
-                var country_str = country.ToString();
-                string countryCode_str = countryCode.ToString().ToLower();
+                var country_str = country?.ToString();
+                string countryCode_str = countryCode?.ToString().ToLower();
                 allowedCountryCodes=allowedCountryCodes.ConvertAll(c=>c.ToLower());
                 if (allowedCountryCodes.Contains(countryCode_str))
                 {
@@ -310,7 +321,7 @@ namespace PDFDRM
 
         public static DateTime EpochToDate(double epochDate)
         {
-            DateTime originDate = new DateTime(1970, 1, 1, 0, 0, 0);
+            DateTime originDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return originDate.AddMilliseconds(epochDate).ToUniversalTime();
         }
     }

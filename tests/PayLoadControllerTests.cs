@@ -93,9 +93,11 @@ namespace PDFDRM.Tests
         [Fact]
         public void ExpiredPackageIsRefusedWithItsMessage()
         {
-            var result = Open(Protect(new PayloadModel { ExpiryDate = InDays(-1), ExpiryMessage = "Gone" }));
+            var output = NewFolder();
+            var result = new PayLoadController().ExtractPDF(Protect(new PayloadModel { ExpiryDate = InDays(-1), ExpiryMessage = "Gone" }), output);
             Assert.False(result.Success);
             Assert.Equal("Gone", result.Reason);
+            Assert.False(File.Exists(Path.Combine(output, "doc.pdf")));
         }
 
         [Fact]

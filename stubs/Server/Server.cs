@@ -87,6 +87,7 @@ namespace StubServer
                     location["city"] = place[3];
                     location["latitude"] = Number(place[4]);
                     location["longitude"] = Number(place[5]);
+                    location["zip"] = place[6];
                 }
                 body = location.ToString();
             }
