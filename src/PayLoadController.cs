@@ -25,7 +25,7 @@ namespace PDFDRM
         public Tuple<bool, string> ProtectPDF(string file, PayloadModel payload, string Output)
         {
             var details = JsonConvert.SerializeObject(payload);
-            String folderLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString().ToString());
+            String folderLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folderLocation);
             String destin = Path.Combine(folderLocation, "payload.json");
             File.WriteAllText(destin, details);
