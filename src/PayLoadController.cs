@@ -220,11 +220,8 @@ namespace PDFDRM
                 endPoint = $"/geocode/v1/json?q={latitude}+{longitude}&key={apikey}";
 
                 var res = JObject.Parse(PayLoadController.MakeGetAPICall(baseUrl, endPoint, new System.Collections.Generic.KeyValuePair<string, string>())) ;
-                var results1 = res.SelectToken("results[0].components");
-                var country = res.SelectToken("results[0].components.country");
                 var countryCode = res.SelectToken("results[0].components.country_code");
 
-                var country_str = country?.ToString();
                 string countryCode_str = countryCode?.ToString().ToLower();
                 allowedCountryCodes=allowedCountryCodes.ConvertAll(c=>c.ToLower());
                 if (allowedCountryCodes.Contains(countryCode_str))
