@@ -121,12 +121,12 @@ namespace PDFDRM
                 {
                     if (payload.ExtendedProp.IsGeolocked)
                     {
-                        var locked = IsLocationAllowed(payload.ExtendedProp.AllowedCountryCodes);
-                        if (!locked.Item1)
+                        var allowed = IsLocationAllowed(payload.ExtendedProp.AllowedCountryCodes);
+                        if (!allowed.Item1)
                         {
                             return new ExtractionResultModel()
                             {
-                                Reason = locked.Item2,
+                                Reason = allowed.Item2,
                                 ResultFile = "",
                                 Success = false,
                                 Payload=payload
@@ -135,12 +135,12 @@ namespace PDFDRM
 
                     }else if (payload.ExtendedProp.IsDomainLocked)
                     {
-                        var locked =  IsIPAddressAllowed(payload.ExtendedProp.AllowedDomains);
-                        if (!locked.Item1)
+                        var allowed =  IsIPAddressAllowed(payload.ExtendedProp.AllowedDomains);
+                        if (!allowed.Item1)
                         {
                             return new ExtractionResultModel()
                             {
-                                Reason = locked.Item2,
+                                Reason = allowed.Item2,
                                 ResultFile = "",
                                 Success = false,
                                 Payload = payload
